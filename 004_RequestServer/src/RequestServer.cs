@@ -22,22 +22,6 @@ using Newtonsoft.Json;
 
 namespace RequestServer
 {
-    /// <summary>
-    ///  コントロールイベントタイプ列挙型
-    /// </summary>
-    public enum CtrlTypes
-    {
-        /// <summary>
-        /// The values follow the Windows console control codes passed to a SetConsoleCtrlHandler
-        /// routine, which skip 3 and 4.
-        /// </summary>
-        CTRL_C_EVENT = 0,
-        CTRL_BREAK_EVENT,
-        CTRL_CLOSE_EVENT,
-        CTRL_LOGOFF_EVENT = 5,
-        CTRL_SHUTDOWN_EVENT
-    }
-
     internal static class ExecutorInfo
     {
         // Executor

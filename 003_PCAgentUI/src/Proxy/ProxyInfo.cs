@@ -9,7 +9,7 @@
 using System;
 using System.Net;
 using PCAgentUI.View;
-using UploadLib.AwsCommunication.DCAWebServiceHelper;
+using static UploadLib.AwsCommunication.DCAWebServiceHelper;
 
 namespace PCAgentUI.Proxy
 {

@@ -2,9 +2,6 @@
  * Declares two result enums for MQTT actions, one for why an action failed and one for how a
  * request was answered, each with fixed numeric values.
  */
-using Amazon;
-using Amazon.CommonLib;
-using Amazon.CommonLib.AccessMgmt;
 
 namespace RequestServer.AwsCommunication
 {

@@ -8,8 +8,6 @@
  * m_CommStatus bit mask and the last failing code in m_ErrorStatus, and the backend callbacks
  * update both before they notify the parent.
  */
-using Amazon.CommonLib;
-using Amazon.CommonLib.AccessMgmt;
 using NLog;
 using System;
 using System.Net;

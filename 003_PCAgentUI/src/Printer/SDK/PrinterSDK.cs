@@ -91,6 +91,14 @@ namespace PCAgentUI.Printer.SDK
             Unknown = -9999 // 不明なエラー
         }
 
+        /// <summary>
+        /// Request IDs for EP_ExecRequest; TimeSet sends SetTime with the PC's local time.
+        /// </summary>
+        public enum TimeSettingItem
+        {
+            SetTime = 1
+        }
+
         // デバイス情報2
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct DEVICE_INFO_2
