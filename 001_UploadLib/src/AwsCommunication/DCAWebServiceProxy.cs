@@ -285,7 +285,7 @@ namespace UploadLib.AwsCommunication
                 {
                     Exception webException;
                     (statusCode, webException) = GetWebException(ex);
-                    retEx = webException;
+                    retEx = webException ?? ex;
 
                     DisposeHttpClient();
                 }
@@ -403,7 +403,7 @@ namespace UploadLib.AwsCommunication
                 {
                     Exception webException;
                     (statusCode, webException) = GetWebException(ex);
-                    retEx = webException;
+                    retEx = webException ?? ex;
 
                     DisposeHttpClient();
                 }

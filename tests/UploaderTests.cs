@@ -1,0 +1,279 @@
+using System;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using NLog;
+using UploadLib;
+using UploadLib.AwsCommunication;
+using Xunit;
+
+namespace PCAgent.Tests
+{
+    /// <summary>
+    /// A standard input that the test controls: ReadLine blocks until Release.
+    /// </summary>
+    public class LineGate : TextReader
+    {
+        public readonly ManualResetEventSlim Reading = new ManualResetEventSlim();
+        readonly ManualResetEventSlim line = new ManualResetEventSlim();
+
+        public override string ReadLine()
+        {
+            Reading.Set();
+            line.Wait();
+            return "exit";
+        }
+
+        public void Release() => line.Set();
+    }
+
+    /// <summary>
+    /// The Uploader as its App starts it: constructed from the settings file, ProcStart on its own thread,
+    /// blocked on standard input.
+    /// </summary>
+    public class UploaderFixture : IDisposable
+    {
+        public readonly Uploader.Uploader Uploader;
+        readonly LineGate stdin = new LineGate();
+        readonly Thread thread;
+
+        public UploaderFixture()
+        {
+            Assert.NotNull(TestEnvironment.DataDir);
+            LogManager.Configuration.Variables.Remove("logPath");
+            Uploader = new Uploader.Uploader();
+            Console.SetIn(stdin);
+            thread = new Thread(() => Uploader.ProcStart());
+            thread.Start();
+            Assert.True(stdin.Reading.Wait(10000), "ProcStart did not reach standard input");
+        }
+
+        public void Dispose()
+        {
+            stdin.Release();
+            thread.Join(10000);
+        }
+    }
+
+    public class UploaderTests : IClassFixture<UploaderFixture>
+    {
+        readonly UploaderFixture fixture;
+        readonly string db = Path.Combine(TestEnvironment.DataDir, "data", "DB", "database_" + TestEnvironment.Ip + ".db");
+        readonly string storage = Path.Combine(TestEnvironment.DataDir, "data", "storage");
+        readonly string events = Path.Combine(TestEnvironment.StubRun, "events.jsonl");
+        readonly string eventUrl = "https://" + TestEnvironment.GatherUrl + "/s/devices/statuses/event";
+
+        public UploaderTests(UploaderFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void HistoryUploadPostsRowsInOrderDeletesThemAndStartsTheExecutor()
+        {
+            var now = DateTime.Now;
+            WriteRows((now.AddDays(-12), Row("old")), (now.AddMinutes(-1), Row("r3")), (now.AddMinutes(-3), Row("r1")), (now.AddMinutes(-2), Row("r2")));
+            var sent = EventCount();
+
+            fixture.Uploader.Timer_HistoryUpload(null, EventArgs.Empty);
+
+            var posted = File.ReadLines(events).Skip(sent).Select(JObject.Parse).ToList();
+            Assert.Equal(new[] { "r1", "r2", "r3" }, posted.Select(e => (string)e["Header"]["Id"]));
+            Assert.All(posted, e => Assert.Matches(@"^\d{8}T\d{6}Z$", (string)e["Header"]["SendDateTime"]));
+            Assert.Equal(0, RowCount());
+            TestEnvironment.WaitFor(() => TestEnvironment.ExecutorCalls().Contains("-1001 " + TestEnvironment.Serial), 20, "the executor");
+        }
+
+        [Fact]
+        public void HistoryUploadStopsAtTheFirstRowThatIsNotJson()
+        {
+            var now = DateTime.Now;
+            WriteRows((now.AddMinutes(-3), Row("n1")), (now.AddMinutes(-2), "not json"), (now.AddMinutes(-1), Row("n3")));
+            var sent = EventCount();
+
+            fixture.Uploader.Timer_HistoryUpload(null, EventArgs.Empty);
+
+            Assert.Equal(new[] { "n1" }, File.ReadLines(events).Skip(sent).Select(l => (string)JObject.Parse(l)["Header"]["Id"]));
+            Assert.Equal(2, RowCount());
+            WriteRows();
+        }
+
+        [Fact]
+        public void ManifestDroppedIntoStorageIsZippedUploadedAndDeleted()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var files = new[] { id + "-a.bin", "sub/" + id + "-b.bin" };
+            foreach (var f in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(storage, f)));
+                File.WriteAllText(Path.Combine(storage, f), "content of " + f);
+            }
+
+            DropManifest(id, files);
+
+            TestEnvironment.WaitFor(() => File.Exists(TestEnvironment.Uploaded(id + "-a.zip")), 20, "the upload");
+            using (var zip = ZipFile.OpenRead(TestEnvironment.Uploaded(id + "-a.zip")))
+            {
+                Assert.Equal(files, zip.Entries.Select(e => e.FullName).OrderBy(n => n.Length));
+            }
+            Assert.All(files, f => Assert.False(File.Exists(Path.Combine(storage, f))));
+            Assert.Empty(Directory.GetFiles(storage, id + "*"));
+        }
+
+        [Fact]
+        public void ManifestLineWithDotsOutsideTheFolderOrMissingEndsTheList()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var outside = Path.Combine(TestEnvironment.DataDir, id + "-outside.bin");
+            File.WriteAllText(outside, "outside");
+            File.WriteAllText(Path.Combine(storage, "..", id + "-dots.bin"), "dots");
+            foreach (var f in new[] { "x1", "x2", "y1", "y2", "z1", "z2" })
+            {
+                File.WriteAllText(Path.Combine(storage, id + f), f);
+            }
+
+            var cases = new[] { ("x", "../" + id + "-dots.bin"), ("y", outside), ("z", id + "missing") };
+            foreach (var (c, line) in cases)
+            {
+                DropManifest(id + c, new[] { id + c + "1", line, id + c + "2" });
+                TestEnvironment.WaitFor(() => File.Exists(TestEnvironment.Uploaded(id + c + "1.zip")), 20, "the upload of " + c);
+                using (var zip = ZipFile.OpenRead(TestEnvironment.Uploaded(id + c + "1.zip")))
+                {
+                    Assert.Equal(new[] { id + c + "1" }, zip.Entries.Select(e => e.FullName));
+                }
+                Assert.True(File.Exists(Path.Combine(storage, id + c + "2")));
+            }
+            Assert.True(File.Exists(outside));
+            Assert.True(File.Exists(Path.Combine(storage, "..", id + "-dots.bin")));
+        }
+
+        [Fact]
+        public void SetJsonAppliesCloudProxyAndJobNameMasking()
+        {
+            var path = Path.Combine(TestEnvironment.DataDir, "upload-settings.json");
+            File.WriteAllText(path, new JObject
+            {
+                ["cloud"] = "ali",
+                ["proxy"] = "localhost",
+                ["proxy_port"] = "3128",
+                ["proxy_user_name"] = TestEnvironment.Base64("proxy-user"),
+                ["proxy_password"] = TestEnvironment.Base64("proxy-pass"),
+                ["uploadJobName"] = true,
+            }.ToString());
+            try
+            {
+                Upload.SetJson(path);
+
+                Assert.True(DCAWebServiceHelper.WebService.UsableAli);
+                var proxy = (WebProxy)DCAWebServiceHelper.WebService.UsableProxy;
+                Assert.Equal(new Uri("http://localhost:3128/"), proxy.Address);
+                var credential = proxy.Credentials.GetCredential(proxy.Address, "Basic");
+                Assert.Equal(("proxy-user", "proxy-pass"), (credential.UserName, credential.Password));
+            }
+            finally
+            {
+                DCAWebServiceHelper.WebService.UsableAli = false;
+                DCAWebServiceHelper.WebService.UsableProxy = null;
+            }
+
+            var job = "secret-" + Guid.NewGuid().ToString("N");
+            var sent = EventCount();
+            Assert.Equal(200, Upload.PostData(eventUrl, "{\"Header\":{\"Id\":\"mask\"},\"JobName\":\"" + job + "\"}"));
+
+            Assert.Equal(job, (string)JObject.Parse(File.ReadLines(events).Skip(sent).Single())["JobName"]);
+            var log = string.Concat(Directory.GetFiles(Path.Combine(TestEnvironment.DataDir, "data", "log"), "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.Contains("\"JobName\":\"?\"", log);
+            Assert.DoesNotContain(job, log);
+        }
+
+        [Fact]
+        public void PostDataAndPutFileAnswerWithErrorCodes()
+        {
+            Assert.Equal(1001, Upload.PostData(eventUrl, "not json"));
+            Assert.Equal(1002, Upload.PostData("https://localhost:1/s/devices/statuses/event", Row("unreachable")));
+            Assert.Equal(404, Upload.PutFile("https://" + TestEnvironment.GatherUrl + "/s/unknown/presigned", Path.Combine(TestEnvironment.DataDir, "setting.json")));
+        }
+
+        [Fact]
+        public void LockFileTimesOutWhileAnotherThreadHoldsTheLock()
+        {
+            var file = Path.Combine(storage, Guid.NewGuid().ToString("N") + ".db");
+            var held = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            var holder = new Thread(() =>
+            {
+                Assert.True(Upload.LockFiles.LockFile(file, 1));
+                held.Set();
+                release.Wait();
+                Upload.LockFiles.UnLockFile(file);
+            });
+            holder.Start();
+            held.Wait();
+
+            Assert.False(Upload.LockFiles.LockFile(file, 1));
+            release.Set();
+            holder.Join();
+            Assert.True(Upload.LockFiles.LockFile(file, 1));
+            Upload.LockFiles.UnLockFile(file);
+        }
+
+        static string Row(string id) => "{\"Header\":{\"Id\":\"" + id + "\"},\"JobName\":\"job-" + id + "\"}";
+
+        int EventCount() => File.Exists(events) ? File.ReadLines(events).Count() : 0;
+
+        /// <summary>Writes the printer monitor's database: table monitoring, datetime and JSON data.</summary>
+        void WriteRows(params (DateTime at, string data)[] rows)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + db))
+            {
+                connection.Open();
+                Execute(connection, "CREATE TABLE IF NOT EXISTS monitoring (datetime DATETIME, data TEXT)");
+                Execute(connection, "DELETE FROM monitoring");
+                foreach (var (at, data) in rows)
+                {
+                    Execute(connection, "INSERT INTO monitoring (datetime, data) VALUES (@at, @data)",
+                        ("@at", at.ToString("yyyy-MM-dd HH:mm:ss.fff")), ("@data", data));
+                }
+            }
+        }
+
+        long RowCount()
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + db))
+            using (var command = new SQLiteCommand("SELECT COUNT(*) FROM monitoring", connection))
+            {
+                connection.Open();
+                return (long)command.ExecuteScalar();
+            }
+        }
+
+        static void Execute(SQLiteConnection connection, string sql, params (string name, string value)[] parameters)
+        {
+            using (var command = new SQLiteCommand(sql, connection))
+            {
+                foreach (var (name, value) in parameters)
+                {
+                    command.Parameters.Add(new SQLiteParameter(name, value));
+                }
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Writes the manifest beside the storage folder and links it in, so that it is whole when the
+        /// watcher sees it created, as the writer of a manifest must make sure.
+        /// </summary>
+        void DropManifest(string name, string[] lines)
+        {
+            var draft = Path.Combine(TestEnvironment.DataDir, name + ".draft");
+            File.WriteAllLines(draft, lines);
+            Process.Start("ln", "\"" + draft + "\" \"" + Path.Combine(storage, name + ".files") + "\"").WaitForExit();
+            File.Delete(draft);
+        }
+    }
+}
