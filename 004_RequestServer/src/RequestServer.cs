@@ -58,12 +58,9 @@ namespace RequestServer
             //プロキシ設定情報を設定
             String proxy = SettingJson.Proxy;
             int port = SettingJson.Proxy_port;
+            // SettingJson has already decoded the Base64 proxy user name and password.
             String pUser = SettingJson.Proxy_user_name;
-            // The proxy user name and password are stored Base64-encoded in the settings and are
-            // decoded as ASCII before use.
-            pUser = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(pUser));
             String pPass = SettingJson.Proxy_password;
-            pPass = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(pPass));
             // A proxy is set only when a host is given and the port is not -1. Credentials are
             // added only when a user name is present.
             if (!String.IsNullOrEmpty(proxy) && port != -1)
