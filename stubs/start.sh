@@ -17,7 +17,7 @@ stop
 [ "${1:-}" = stop ] && exit 0
 
 need=()
-for p in mosquitto mosquitto-clients libmosquitto-dev gcc openssl mono-complete; do
+for p in mosquitto mosquitto-clients libmosquitto-dev gcc openssl mono-complete libsqlite3-0; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then

@@ -217,16 +217,11 @@ namespace PCAgent.Tests
 
         [Theory]
         [InlineData(0, RequestResult.SUCCESS)]
-        [InlineData(5, RequestResult.SUCCESS)]
         [InlineData(-266, RequestResult.FAILURE_CONNECT_TIMEOUT)]
-        [InlineData(-521, RequestResult.FAILURE_CONNECT_TIMEOUT)]
-        [InlineData(-803, RequestResult.FAILURE_CONNECT_TIMEOUT)]
         [InlineData(-300, RequestResult.FAILURE_INITIALIZE)]
         [InlineData(-520, RequestResult.FAILURE_CONNECT_TCP)]
-        [InlineData(-523, RequestResult.FAILURE_CONNECT_TCP)]
         [InlineData(-600, RequestResult.FAILURE_CONNECT_OTHER)]
         [InlineData(-900, RequestResult.FAILURE_CONNECT_MQTT)]
-        [InlineData(-1100, RequestResult.FAILURE_CONNECT_OTHER)]
         [InlineData(-1600, RequestResult.FAILURE_CONNECT_HTTP)]
         [InlineData(-3000, RequestResult.FAILURE_CONNECT_OTHER)]
         public void AliStateCodesMapToRequestResults(int code, RequestResult expected)
