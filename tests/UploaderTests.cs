@@ -79,6 +79,7 @@ namespace PCAgent.Tests
             var now = DateTime.Now;
             WriteRows((now.AddDays(-12), Row("old")), (now.AddMinutes(-1), Row("r3")), (now.AddMinutes(-3), Row("r1")), (now.AddMinutes(-2), Row("r2")));
             var sent = EventCount();
+            var calls = TestEnvironment.ExecutorCalls().Length;
 
             fixture.Uploader.Timer_HistoryUpload(null, EventArgs.Empty);
 
@@ -86,7 +87,7 @@ namespace PCAgent.Tests
             Assert.Equal(new[] { "r1", "r2", "r3" }, posted.Select(e => (string)e["Header"]["Id"]));
             Assert.All(posted, e => Assert.Matches(@"^\d{8}T\d{6}Z$", (string)e["Header"]["SendDateTime"]));
             Assert.Equal(0, RowCount());
-            TestEnvironment.WaitFor(() => TestEnvironment.ExecutorCalls().Contains("-1001 " + TestEnvironment.Serial), 20, "the executor");
+            TestEnvironment.WaitFor(() => TestEnvironment.ExecutorCalls().Skip(calls).Contains("-1001 " + TestEnvironment.Serial), 20, "the executor");
         }
 
         [Fact]
