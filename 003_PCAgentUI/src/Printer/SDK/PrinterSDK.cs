@@ -335,14 +335,14 @@ namespace PCAgentUI.Printer.SDK
         #region public static 
 
         /// <summary>
-        /// Passes the data subfolder of the shared data directory as the work path, together with a
-        /// zero-length suffix array.
+        /// Passes the data subfolder of the shared data directory as the work path, together with an
+        /// empty suffix, both NUL-terminated.
         /// </summary>
         public static EP_Error Init()
         {
-            byte[] in_suffix = new byte[0];
+            byte[] in_suffix = Encoding.UTF8.Encode(String.Empty);
 
-            return EP_Init(Encoding.UTF8.GetBytes(DirectoryUtility.GetDataDirectoryPath() + "\\data"),
+            return EP_Init(Encoding.UTF8.Encode(DirectoryUtility.GetDataDirectoryPath() + "\\data"),
                                                   in_suffix);
         }
 
@@ -429,7 +429,8 @@ namespace PCAgentUI.Printer.SDK
                         ret = EP_GetDeviceList(ref sdkParams, retDevices2, ref ioCount);
                         MainWindow.logger.Debug("EP_GetDeviceList(IP) End. ret: " + ret);
 
-                        foreach (var device in retDevices2)
+                        // Only the ioCount entries of a fill call that returned NoError are read.
+                        foreach (var device in retDevices2.Take(ret == EP_Error.NoError ? ioCount : 0))
                         {
                             var deviceIP = Encoding.UTF8.GetString(device.ip).Trim('\0');
                             // An address already collected is skipped, so a directed-search entry
@@ -459,7 +460,7 @@ namespace PCAgentUI.Printer.SDK
                 ret = EP_GetDeviceList(ref sdkParams, retDevices2, ref ioCount);
                 MainWindow.logger.Debug("EP_GetDeviceList(BroadCast) End. ret: " + ret);
 
-                foreach (var device in retDevices2)
+                foreach (var device in retDevices2.Take(ret == EP_Error.NoError ? ioCount : 0))
                 {
                     var deviceIP = Encoding.UTF8.GetString(device.ip).Trim('\0');
                     if (!retDevices.ContainsKey(deviceIP))
@@ -527,11 +528,11 @@ namespace PCAgentUI.Printer.SDK
 
             // The list stays null unless the fill call returns NoError.
             List<DEVICE_INFO_2> out_devices = null;
-            if (ret == EP_Error.NoError && retDevices.Length > 0)
+            if (ret == EP_Error.NoError && ioCount > 0)
             {
                 // Entries whose manufacturer equals EPSONS_NAME are dropped; if every entry is
                 // dropped the list is null while ret stays NoError.
-                var tmpDevices = retDevices.Where(p => Encoding.UTF8.GetString(p.manufacturer).Trim('\0') != EPSONS_NAME).ToList();
+                var tmpDevices = retDevices.Take(ioCount).Where(p => Encoding.UTF8.GetString(p.manufacturer).Trim('\0') != EPSONS_NAME).ToList();
                 out_devices = tmpDevices.Count > 0 ? tmpDevices : null;
             }
 
@@ -552,7 +553,7 @@ namespace PCAgentUI.Printer.SDK
         public static int ExecRequest(Int32 in_handle, string in_reqJson)
         {
             int in_bufSize = 1;
-            byte[] out_resultJson = new byte[0];
+            byte[] out_resultJson = new byte[in_bufSize];
             var reqJson = Encoding.UTF8.Encode(in_reqJson);
 
             return EP_ExecRequest(in_handle, out_resultJson, in_bufSize, reqJson);
