@@ -47,7 +47,7 @@ namespace PCAgentUI.Proxy
                         // IWebProxy.GetProxy returns the destination URI itself when the
                         // destination bypasses the proxy, so a matching host means a direct
                         // connection and nothing is stored.
-                        if (gatherServerURL.Equals(proxyUri.DnsSafeHost))
+                        if (uri.DnsSafeHost.Equals(proxyUri.DnsSafeHost))
                         {
                             return;
                         }

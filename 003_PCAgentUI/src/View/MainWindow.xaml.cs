@@ -95,13 +95,14 @@ namespace PCAgentUI.View
             }
             set
             {
-                // Ticks rows in list order and stops once the total reaches MAX_REGIST. For
+                // Ticking goes in list order and stops once the total reaches MAX_REGIST. For
                 // example, with 40 rows and 5 already ticked near the end, rows are ticked from
-                // the top until the count hits 30, so the total ends at 30 and not 40.
+                // the top until the count hits 30, so the total ends at 30 and not 40. Unticking
+                // clears every row.
                 foreach (var p in PrinterInfos)
                 {
                     p.IsRegistered = value.Value;
-                    if (PrinterInfos.Count(o => o.IsRegistered) >= MAX_REGIST)
+                    if (value.Value && PrinterInfos.Count(o => o.IsRegistered) >= MAX_REGIST)
                     {
                         break;
                     }
@@ -214,6 +215,8 @@ namespace PCAgentUI.View
                 logger.Info("=== ListUpdate Start ===");
                 this.Dispatcher.Invoke(() => 
                 {
+                    // The grid is disabled too, so no row is ticked while the list is replaced.
+                    PrinterList.IsEnabled = false;
                     ListUpdateButton.IsEnabled = false;
                     SearchOptionButton.IsEnabled = false;
                     TimeSetButton.IsEnabled = false;
@@ -284,6 +287,7 @@ namespace PCAgentUI.View
                 {
                     PrinterList.ItemsSource = PrinterInfos;
                     PrinterList.Items.Refresh(); // 念のため
+                    PrinterList.IsEnabled = true;
                     ListUpdateButton.IsEnabled = true;
                     SearchOptionButton.IsEnabled = true;
                     // The Set Time button is enabled only when at least one row is ticked after
@@ -508,7 +512,10 @@ namespace PCAgentUI.View
                 {
                     if (!silent)
                     {
-                        PCAgentMessageBox.ShowMessagebox(this, Properties.Resources.Str_Dialog_ApplyFailed_Title, Properties.Resources.Str_Dialog_ApplyFailed_Item, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            PCAgentMessageBox.ShowMessagebox(this, Properties.Resources.Str_Dialog_ApplyFailed_Title, Properties.Resources.Str_Dialog_ApplyFailed_Item, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        });
                     }
                     ok = false;
                 }
@@ -581,7 +588,10 @@ namespace PCAgentUI.View
 
                     if (!ok && !silent)
                     {
-                        PCAgentMessageBox.ShowMessagebox(this, Properties.Resources.Str_Dialog_ApplyFailed_Title, Properties.Resources.Str_Dialog_ApplyFailed_Item, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            PCAgentMessageBox.ShowMessagebox(this, Properties.Resources.Str_Dialog_ApplyFailed_Title, Properties.Resources.Str_Dialog_ApplyFailed_Item, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        });
                     }
                 }
             }
@@ -654,7 +664,10 @@ namespace PCAgentUI.View
                 );
                 if (!ok && !silent)
                 {
-                    PCAgentMessageBox.ShowMessagebox(this, Properties.Resources.Str_Dialog_ApplyFailed_Title, Properties.Resources.Str_Dialog_ApplyFailed_Item, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        PCAgentMessageBox.ShowMessagebox(this, Properties.Resources.Str_Dialog_ApplyFailed_Title, Properties.Resources.Str_Dialog_ApplyFailed_Item, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    });
                 }
             }
 
