@@ -52,9 +52,9 @@ namespace UploadLib
         /// <param name="logPath"></param>
         public static void SetLog(string logPath)
         {
-            // Adds the logPath variable to the NLog configuration, and reconfiguring makes
+            // Sets the logPath variable of the NLog configuration, and reconfiguring makes
             // existing loggers, including this class's static one, pick it up.
-            logger.Factory.Configuration.Variables.Add("logPath", logPath);
+            logger.Factory.Configuration.Variables["logPath"] = logPath;
             logger.Factory.ReconfigExistingLoggers();
         }
 
@@ -287,17 +287,16 @@ namespace UploadLib
                 {
                     var key = Path.GetFileNameWithoutExtension(file);
                     // The factory runs only when the key is new in this process; it then creates
-                    // the named mutex asking for initial ownership and marks the lock as taken
-                    // without waiting.
+                    // the named mutex asking for initial ownership, which is granted, and the lock
+                    // taken without waiting, only when no other process holds that name.
                     Mutex mutex = _locks.GetOrAdd(key, str =>
                     {
-                        locked = true;
-                        return new Mutex(true, str);
+                        return new Mutex(true, str, out locked);
                     });
                     if (!locked)
                     {
                         // Timeout is in seconds and converted to milliseconds; for a key already
-                        // cached, the call waits on that mutex.
+                        // cached, or a name another process holds, the call waits on that mutex.
                         locked = mutex.WaitOne(timeout * 1000, false);  //取れてない場合すみやかにタイムアウト
                     }
                 }

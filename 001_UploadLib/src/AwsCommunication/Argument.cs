@@ -127,7 +127,8 @@ namespace UploadLib.AwsCommunication
                     }
                 }
             }
-            return FindGenericTypeArgument(type.BaseType, expectedType);
+            // An interface has no base type, and nothing further to search.
+            return type.BaseType == null ? null : FindGenericTypeArgument(type.BaseType, expectedType);
         }
 
         /// <summary>
@@ -223,6 +224,10 @@ namespace UploadLib.AwsCommunication
                 {
                     temp = double.Parse((string)row[columnName]);
                 }
+                if (temp == null)
+                {
+                    temp = Convert.ChangeType(row[columnName], Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
+                }
                 result = (T)temp;
             }
             else
@@ -263,6 +268,10 @@ namespace UploadLib.AwsCommunication
                 if (typeof(T) == typeof(double))
                 {
                     temp = double.Parse((string)row[columnName]);
+                }
+                if (temp == null)
+                {
+                    temp = Convert.ChangeType(row[columnName], Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
                 }
                 result = (T)temp;
             }
@@ -320,7 +329,8 @@ namespace UploadLib.AwsCommunication
                 Type[] types = type.GetInterfaces();
                 foreach (Type temptype in types)
                 {
-                    if (temptype.FullName == interfaceType.FullName)
+                    if (temptype.FullName == interfaceType.FullName ||
+                        (interfaceType.IsGenericTypeDefinition && temptype.IsGenericType && temptype.GetGenericTypeDefinition() == interfaceType))
                     {
                         return true;
                     }
@@ -329,7 +339,7 @@ namespace UploadLib.AwsCommunication
             }
             else
             {
-                if (type.GetInterface(interfaceType.Name, true) != null)
+                if (type.GetInterface(interfaceType.FullName) != null)
                 {
                     return true;
                 }

@@ -21,6 +21,8 @@ namespace UploadLib.AwsCommunication
 
         private HttpClient m_httpClient;
 
+        private IWebProxy m_httpClientProxy;
+
         private readonly object m_lockHttpClient = new object();
 
         private static readonly int s_connectionLeaseTimeout = 60000;
@@ -38,11 +40,11 @@ namespace UploadLib.AwsCommunication
 
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
             catch
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
             }
         }
 
@@ -233,7 +235,7 @@ namespace UploadLib.AwsCommunication
                 UsableProxy = null;
             }
 
-            if (exceptions.Count > 0)
+            if (!isSuccess && exceptions.Count > 0)
             {
                 Exception lastException = exceptions[exceptions.Count - 1];
                 exceptions.Clear();
@@ -333,6 +335,7 @@ namespace UploadLib.AwsCommunication
             catch (Exception ex)
             {
                 logger.Error(ex);
+                exceptions.Add(ex);
             }
 
             if (!isSuccess)
@@ -541,8 +544,11 @@ namespace UploadLib.AwsCommunication
             {
                 try
                 {
-                    if (m_httpClient == null)
+                    // A client is made for one proxy; a retry through another proxy gets a new one.
+                    if (m_httpClient == null || m_httpClientProxy != proxy)
                     {
+                        m_httpClient?.Dispose();
+                        m_httpClientProxy = proxy;
                         HttpClientHandler httpClientHandler = new HttpClientHandler()
                         {
                             UseCookies = false,

@@ -51,7 +51,7 @@ namespace UploadLib.AwsCommunication
             foreach (string keyName in Registry.Users.GetSubKeyNames())
             {
                 IWebProxy adapter = null;
-                RegistryKey key = Registry.Users.OpenSubKey(keyName + REGISTRY_PATH);
+                using RegistryKey key = Registry.Users.OpenSubKey(keyName + REGISTRY_PATH);
                 if (key != null)
                 {
                     string autoConfigUrl = (string)key.GetValue(AUTOCONFIGURL);
