@@ -5,7 +5,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using NLog;
 using UploadLib;
@@ -127,6 +130,31 @@ namespace PCAgent.Tests
         }
 
         [Fact]
+        public void ArchiveThatTheServerFailsToTakeIsKept()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            File.WriteAllText(Path.Combine(storage, id + "-a.bin"), "dump");
+            // The gather server stand-in cannot store the upload where a folder of that name stands.
+            Directory.CreateDirectory(TestEnvironment.Uploaded(id + "-a.zip"));
+            try
+            {
+                DropManifest(id, new[] { id + "-a.bin" });
+
+                TestEnvironment.WaitFor(() => File.Exists(Path.Combine(storage, id + "-a.zip")), 20, "the archive");
+                Thread.Sleep(3000);
+                using (var zip = ZipFile.OpenRead(Path.Combine(storage, id + "-a.zip")))
+                {
+                    Assert.Equal(new[] { id + "-a.bin" }, zip.Entries.Select(e => e.FullName));
+                }
+            }
+            finally
+            {
+                Directory.Delete(TestEnvironment.Uploaded(id + "-a.zip"));
+                File.Delete(Path.Combine(storage, id + "-a.zip"));
+            }
+        }
+
+        [Fact]
         public void ManifestLineWithDotsOutsideTheFolderOrMissingEndsTheList()
         {
             var id = Guid.NewGuid().ToString("N");
@@ -198,29 +226,103 @@ namespace PCAgent.Tests
             Assert.Equal(1001, Upload.PostData(eventUrl, "not json"));
             Assert.Equal(1002, Upload.PostData("https://localhost:1/s/devices/statuses/event", Row("unreachable")));
             Assert.Equal(404, Upload.PutFile("https://" + TestEnvironment.GatherUrl + "/s/unknown/presigned", Path.Combine(TestEnvironment.DataDir, "setting.json")));
+            Assert.Equal(1002, Upload.PutFile("https://" + TestEnvironment.GatherUrl + "/s/nvram/presigned", Path.Combine(TestEnvironment.DataDir, "missing.zip")));
         }
 
         [Fact]
-        public void LockFileTimesOutWhileAnotherThreadHoldsTheLock()
+        public void PostDataThatFailsThroughTheSetProxyIsSentThroughAUsersProxy()
         {
-            var file = Path.Combine(storage, Guid.NewGuid().ToString("N") + ".db");
-            var held = new ManualResetEventSlim();
-            var release = new ManualResetEventSlim();
-            var holder = new Thread(() =>
-            {
-                Assert.True(Upload.LockFiles.LockFile(file, 1));
-                held.Set();
-                release.Wait();
-                Upload.LockFiles.UnLockFile(file);
-            });
-            holder.Start();
-            held.Wait();
+            var url = "http://gather.invalid/s/devices/statuses/event";
+            DCAWebServiceHelper.WebService.UsableProxy = new WebProxy("http://127.0.0.1:1");
+            Assert.Equal(1002, Upload.PostData(url, Row("refused")));
 
-            Assert.False(Upload.LockFiles.LockFile(file, 1));
-            release.Set();
-            holder.Join();
-            Assert.True(Upload.LockFiles.LockFile(file, 1));
-            Upload.LockFiles.UnLockFile(file);
+            // A user's manual proxy setting, as Windows keeps it under HKEY_USERS.
+            using (var settings = Registry.Users.CreateSubKey(@"pcagent-tests\Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+            {
+                settings.SetValue("ProxyEnable", 1);
+                settings.SetValue("ProxyServer", "127.0.0.1:" + ProxyAnswering(200));
+            }
+            try
+            {
+                // Answered with an error by the set proxy, then refused by it.
+                foreach (var setProxy in new[] { ProxyAnswering(502), 1 })
+                {
+                    DCAWebServiceHelper.WebService.UsableProxy = new WebProxy("http://127.0.0.1:" + setProxy);
+                    Assert.Equal(200, Upload.PostData(url, Row("proxied")));
+                }
+            }
+            finally
+            {
+                DCAWebServiceHelper.WebService.UsableProxy = null;
+                Registry.Users.DeleteSubKeyTree("pcagent-tests");
+            }
+        }
+
+        [Fact]
+        public void LockFileTimesOutWhileAnotherThreadOrProgramHoldsTheLock()
+        {
+            // Another thread through LockFiles, or another program holding the file's named mutex.
+            foreach (var outside in new[] { false, true })
+            {
+                var file = Path.Combine(storage, Guid.NewGuid().ToString("N") + ".db");
+                var held = new ManualResetEventSlim();
+                var release = new ManualResetEventSlim();
+                var holder = new Thread(() =>
+                {
+                    using (var mutex = outside ? new Mutex(true, Path.GetFileNameWithoutExtension(file)) : null)
+                    {
+                        Assert.True(outside || Upload.LockFiles.LockFile(file, 1));
+                        held.Set();
+                        release.Wait();
+                        if (outside)
+                        {
+                            mutex.ReleaseMutex();
+                        }
+                        else
+                        {
+                            Upload.LockFiles.UnLockFile(file);
+                        }
+                    }
+                });
+                holder.Start();
+                held.Wait();
+
+                Assert.False(Upload.LockFiles.LockFile(file, 1));
+                release.Set();
+                holder.Join();
+                Assert.True(Upload.LockFiles.LockFile(file, 1));
+                Upload.LockFiles.UnLockFile(file);
+            }
+        }
+
+        /// <summary>A proxy on this machine that answers every request with status, without passing it on.</summary>
+        static int ProxyAnswering(int status)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream);
+                        var length = 0;
+                        for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                        {
+                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                            {
+                                length = int.Parse(line.Substring(15));
+                            }
+                        }
+                        reader.ReadBlock(new char[length], 0, length);
+                        var answer = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " Stand-in\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        stream.Write(answer, 0, answer.Length);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         static string Row(string id) => "{\"Header\":{\"Id\":\"" + id + "\"},\"JobName\":\"job-" + id + "\"}";

@@ -18,6 +18,7 @@ using System.Collections.Generic;
 using NLog;
 using Newtonsoft.Json;
 using System.Reflection;
+using System.Threading;
 
 
 /// <summary>
@@ -112,6 +113,14 @@ namespace Uploader
         /// </summary>
         private readonly Dictionary<string, DateTime> _datetime;
         private System.Timers.Timer _timer;
+        /// <summary>
+        /// Held in a field so that the watcher is not collected once ProcStart has set it up.
+        /// </summary>
+        private FileSystemWatcher _fsw;
+        /// <summary>
+        /// Watcher events come on pool threads; one handler at a time goes through the manifests.
+        /// </summary>
+        private readonly object _nvramLock = new object();
 
         /// <summary>
         /// コンストラクタ
@@ -174,7 +183,7 @@ namespace Uploader
 
                 _logger.Info("===== FileSystemWatcher Start =====");
                 // FileSystemWatcher
-                FileSystemWatcher fsw = new FileSystemWatcher
+                _fsw = new FileSystemWatcher
                 {
                     Path = _folderPath,
                     Filter = "*.files",
@@ -182,8 +191,8 @@ namespace Uploader
                 };
                 // Only the creation of a matching file raises the handler; the handler then
                 // processes every manifest in the folder, not just the new one.
-                fsw.Created += Fsw_NvramUpload;
-                fsw.EnableRaisingEvents = true;
+                _fsw.Created += Fsw_NvramUpload;
+                _fsw.EnableRaisingEvents = true;
 
                 // Blocks the startup thread until a line is read from standard input.
                 Console.ReadLine();
@@ -443,6 +452,7 @@ namespace Uploader
         public void Fsw_NvramUpload(Object sender, FileSystemEventArgs e)
         {
             _logger.Info("===== Fsw_NvramUpload Start =====");
+            Monitor.Enter(_nvramLock);
             try
             {
                 // Files
@@ -521,13 +531,21 @@ namespace Uploader
                         int ret_http = UploadLib.Upload.PutFile(_presignedURL, zip_filename, "");
                         _logger.Debug(ret_http.ToString());
 
-                        File.Delete(zip_filename);
+                        // An archive that was not uploaded is kept: its files are gone.
+                        if (ret_http == 200)
+                        {
+                            File.Delete(zip_filename);
+                        }
                     }
                 }
             }
             catch (Exception ex)
             {
                 _logger.Debug(ex);
+            }
+            finally
+            {
+                Monitor.Exit(_nvramLock);
             }
             _logger.Info("===== Fsw_NvramUpload End =====");
         }
