@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace PCAgent.Tests
@@ -80,7 +81,7 @@ namespace PCAgent.Tests
         }
 
         [Fact]
-        public void ChildThatExitsIsStartedAgainAfterTenSeconds()
+        public void ChildThatExitsIsStartedAgainAfterTenSecondsUnlessTheServiceStopsMeanwhile()
         {
             using (var run = new ServiceRun("\"" + ServiceRun.Child + "\"", "child.exit-once"))
             {
@@ -88,6 +89,16 @@ namespace PCAgent.Tests
                 var watch = Stopwatch.StartNew();
                 TestEnvironment.WaitFor(() => run.Starts.Length > 1, 30, "the child to start again");
                 Assert.InRange(watch.Elapsed.TotalSeconds, 9, 15);
+            }
+            using (var run = new ServiceRun("\"" + ServiceRun.Child + "\"", "child.exit-once"))
+            {
+                TestEnvironment.WaitFor(() => run.Starts.Length > 0, 15, "the child");
+                Thread.Sleep(2000);
+                run.Stop();
+                TestEnvironment.WaitFor(() => run.Host.HasExited, 15, "the service to stop");
+                Assert.Equal(0, run.Host.ExitCode);
+                Thread.Sleep(10000);
+                Assert.Single(run.Starts);
             }
         }
 

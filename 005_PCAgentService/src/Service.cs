@@ -1,7 +1,7 @@
 /*
  * Runs one child program as a Windows service and keeps it alive. Run starts the program named at
- * construction with redirected standard input and hooks Exited, whose handler waits and calls Run
- * again, replacing _process. OnStop, also reached from OnShutdown and from a Suspend power event,
+ * construction with redirected standard input and hooks Exited, whose handler waits and, unless the
+ * service stopped meanwhile, calls Run again, replacing _process. OnStop, also reached from OnShutdown and from a Suspend power event,
  * writes to the child's input, sends it Ctrl+C, and kills it if it is still running after the
  * timeout.
  */
@@ -32,6 +32,13 @@ namespace PCAgentService
         private string exitCommand;
 
         private Process _process;
+
+        /// <summary>
+        /// Set by OnStop under runLock, so that an exit handler still sleeping then starts no child.
+        /// </summary>
+        private bool isStopped;
+
+        private readonly object runLock = new object();
 
         private string processName = null;
         private string processArg = null;
@@ -79,8 +86,12 @@ namespace PCAgentService
 
 		protected override void OnStop()
 		{
-            // Unhooked first so the child's exit during the stop does not reach _process_Exited
-            // and relaunch it.
+            // Marked and unhooked first so neither the child's exit during the stop nor an exit
+            // handler already waiting relaunches it.
+            lock (runLock)
+            {
+                isStopped = true;
+            }
             _process.Exited -= _process_Exited;
 
             //all application exit
@@ -135,7 +146,7 @@ namespace PCAgentService
 
         private void SendCtrlCEvent(Process process)
         {
-            if (process == null)
+            if (process == null || process.HasExited)
             {
                 return;
             }
@@ -166,7 +177,7 @@ namespace PCAgentService
 
         private void SendCommand(string in_command, Process process)
         {
-            if (process == null)
+            if (process == null || process.HasExited)
             {
                 return;
             }
@@ -176,6 +187,8 @@ namespace PCAgentService
 
         private void Run()
         {
+            isStopped = false;
+            _process?.Dispose();
             _process = new Process();
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = processName;
@@ -196,12 +209,19 @@ namespace PCAgentService
 
         /// <summary>
         /// Raised on a thread-pool thread, so the sleep blocks only that thread. Run then assigns a
-        /// new Process to _process, which the stop path later uses.
+        /// new Process to _process, which the stop path later uses, unless the service was stopped
+        /// meanwhile.
         /// </summary>
         private void _process_Exited(object sender, EventArgs e)
         {
             Thread.Sleep(ProcessRebootInterval);
-            Run();
+            lock (runLock)
+            {
+                if (!isStopped)
+                {
+                    Run();
+                }
+            }
         }
 
         protected override void Dispose(bool disposing)
