@@ -98,6 +98,30 @@ namespace PCAgent.Tests
         }
 
         [Fact]
+        public void R2_GetStatusAnswersAnExecutorThatPrintsMuchOrIsMissing()
+        {
+            var executor = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DC Agent for PELRETEC Executor.exe");
+            File.Move(executor, executor + ".kept");
+            try
+            {
+                // An executor that writes more than a pipe holds before it exits.
+                File.WriteAllText(executor, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\n");
+                Process.Start("chmod", "+x \"" + executor + "\"").WaitForExit();
+                Request("r2-verbose", TestEnvironment.Serial, 1);
+                Assert.Equal(new[] { "ACCEPTED", "SUCCESS" }, Statuses("r2-verbose", 2));
+
+                File.Delete(executor);
+                Request("r2-missing", TestEnvironment.Serial, 1);
+                Assert.Equal(new[] { "ACCEPTED", "FAILURE" }, Statuses("r2-missing", 2));
+            }
+            finally
+            {
+                File.Delete(executor);
+                File.Move(executor + ".kept", executor);
+            }
+        }
+
+        [Fact]
         public void R3_GetNvramUploadsTheZippedDumpUnderTheSerial()
         {
             Request("r3-known", TestEnvironment.Serial, 4);
@@ -113,6 +137,19 @@ namespace PCAgent.Tests
                 Assert.StartsWith("NVRAM dump of " + TestEnvironment.Serial, dump.ReadToEnd());
             }
             Assert.Equal(new[] { "ACCEPTED", "FAILURE" }, Statuses("r3-unknown", 2));
+
+            // The gather server cannot be reached, so the dump is not stored.
+            var url = SettingJson.url;
+            SettingJson.url = "localhost:1";
+            try
+            {
+                Request("r3-unstored", TestEnvironment.Serial, 4);
+                Assert.Equal(new[] { "ACCEPTED", "FAILURE" }, Statuses("r3-unstored", 2));
+            }
+            finally
+            {
+                SettingJson.url = url;
+            }
         }
 
         [Fact]

@@ -120,9 +120,10 @@ namespace RequestServer
             }
             catch (Exception ex)
             {
-                // An exception that escapes a handler is logged at Debug level only and is not
-                // rethrown, so the caller of Run sees no error.
-                _logger.Debug(ex.Message);
+                // An exception that escapes a handler is logged and answered FAILURE, so the
+                // requester still gets a final status; it is not rethrown to the caller of Run.
+                _logger.Error(ex);
+                MqttResponseSend(PublishStatus.FAILURE);
             }
             finally
             {
@@ -146,6 +147,7 @@ namespace RequestServer
             {
                 ExecutorProcessStartInfo(proc, cmdArgument);
                 proc.Start();
+                var output = proc.StandardOutput.ReadToEndAsync();
 
                 // limit time
                 var finish = proc.WaitForExit(3 * 60 * 1000);
@@ -153,7 +155,7 @@ namespace RequestServer
                 // false when that runs out.
                 if (finish)
                 {
-                    _logger.Debug(string.Format("{0}\n{1}", proc.ExitCode, proc.StandardOutput.ReadToEnd()));
+                    _logger.Debug(string.Format("{0}\n{1}", proc.ExitCode, output.Result));
                 }
                 else
                 {
@@ -210,12 +212,13 @@ namespace RequestServer
                     ExecutorProcessStartInfo(proc, cmdArgument);
 
                     proc.Start();
+                    var output = proc.StandardOutput.ReadToEndAsync();
 
                     // limit time
                     var finish = proc.WaitForExit(3 * 60 * 1000);
                     if (finish)
                     {
-                        _logger.Debug(string.Format("{0}\n{1}", proc.ExitCode, proc.StandardOutput.ReadToEnd()));
+                        _logger.Debug(string.Format("{0}\n{1}", proc.ExitCode, output.Result));
                     }
                     else
                     {
@@ -224,12 +227,20 @@ namespace RequestServer
                     if (finish && 0 == proc.ExitCode)
                     {
                         // Runs only after a timely exit with code 0. PutNVRAM returns the uploaded
-                        // zip name, or an empty string if zipping or uploading failed.
+                        // zip name, or an empty string if zipping or uploading failed, which is
+                        // answered FAILURE.
                         var nvramFilePath = PutNVRAM(_request, nvramName);
-                        // FilePath is the serial, a slash and the zip name, e.g.
-                        // ABC/ABC_T_D1_ERMS_NVRAM.zip.
-                        var responseParam = new PublishResponseParam() {FilePath = _request.SerialNo + "/" + nvramFilePath};
-                        MqttResponseSend(PublishStatus.SUCCESS, responseParam);
+                        if (nvramFilePath == string.Empty)
+                        {
+                            MqttResponseSend(PublishStatus.FAILURE);
+                        }
+                        else
+                        {
+                            // FilePath is the serial, a slash and the zip name, e.g.
+                            // ABC/ABC_T_D1_ERMS_NVRAM.zip.
+                            var responseParam = new PublishResponseParam() {FilePath = _request.SerialNo + "/" + nvramFilePath};
+                            MqttResponseSend(PublishStatus.SUCCESS, responseParam);
+                        }
                     }
                     else
                     {
@@ -303,12 +314,13 @@ namespace RequestServer
             {
                 ExecutorProcessStartInfo(proc, cmdArgument);
                 proc.Start();
+                var output = proc.StandardOutput.ReadToEndAsync();
 
                 // limit time
                 var finish = proc.WaitForExit(3 * 60 * 1000);
                 if (finish)
                 {
-                    _logger.Debug(string.Format("{0}\n{1}", proc.ExitCode, proc.StandardOutput.ReadToEnd()));
+                    _logger.Debug(string.Format("{0}\n{1}", proc.ExitCode, output.Result));
                 }
                 else
                 {
@@ -344,7 +356,8 @@ namespace RequestServer
         {
             _logger.Debug("_executor:" + ExecutorInfo.Executor);
             // Redirecting standard output requires UseShellExecute to be false. The captured text
-            // is read only after a timely exit and goes to the debug log.
+            // is read while the executor runs, so a full pipe never stalls it, and goes to the
+            // debug log after a timely exit.
             executorProcess.StartInfo.UseShellExecute = false;
             executorProcess.StartInfo.RedirectStandardOutput = true;
             executorProcess.StartInfo.FileName = ExecutorInfo.Executor;
