@@ -88,6 +88,20 @@ namespace PCAgent.Tests
         }
 
         [Fact]
+        public void R1_ProxyCredentialsReachTheConnectionSettingsAsGiven()
+        {
+            var type = typeof(TwoWayCommHandler);
+            var handler = Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { fixture.Server }, null);
+            type.GetField("m_ProxyID", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(handler, @"OFFICE\proxy.user");
+            type.GetField("m_ProxyPW", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(handler, "pa$$\"word\"");
+
+            Assert.True((bool)type.GetMethod("GetCommInfo", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(handler, null));
+            var settings = Newtonsoft.Json.Linq.JObject.Parse((string)type.GetField("m_CommInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler));
+            Assert.Equal(@"OFFICE\proxy.user", (string)settings["proxy_user_name"]);
+            Assert.Equal("pa$$\"word\"", (string)settings["proxy_password"]);
+        }
+
+        [Fact]
         public void R2_GetStatusAnswersAcceptedThenTheExecutorsResult()
         {
             Request("r2-known", TestEnvironment.Serial, 1);

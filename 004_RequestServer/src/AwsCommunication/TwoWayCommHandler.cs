@@ -689,8 +689,10 @@ namespace RequestServer.AwsCommunication
                 {
                     m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_port"), m_ProxyPort.ToString());
                 }
-                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_user_name"), "\"" + m_ProxyID + "\"");
-                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_password"), "\"" + m_ProxyPW + "\"");
+                // The credentials are written as JSON strings, escaped, and through an evaluator,
+                // so a quote, backslash or dollar sign in them reaches the backend unchanged.
+                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_user_name"), m => Newtonsoft.Json.JsonConvert.ToString(m_ProxyID));
+                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_password"), m => Newtonsoft.Json.JsonConvert.ToString(m_ProxyPW));
 
                 result = true;
             }
