@@ -245,11 +245,15 @@ namespace RequestServer
             if (isSerialFine) // not BUSY
             {                
                 // The request runs inside this callback, and the serial's slot is freed only after
-                // Run returns.
+                // Run returns, and only while it still holds this responder, since a newer request
+                // may already have taken over the finished slot.
                 responder.Run();
                 lock (_responders)
                 {
-                    _responders.Remove(request.SerialNo);
+                    if (_responders.TryGetValue(request.SerialNo, out var res) && res == responder)
+                    {
+                        _responders.Remove(request.SerialNo);
+                    }
                 }
             }
             else

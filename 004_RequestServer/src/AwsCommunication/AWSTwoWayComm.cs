@@ -204,7 +204,8 @@ namespace RequestServer.AwsCommunication
         #endregion
 
         /// <summary>
-        /// Assigned on the first Initialize call and reused by every later call on this instance.
+        /// Assigned on the first Initialize or InitializeFromFile call and reused by every later
+        /// call on this instance.
         /// </summary>
         private NLog.Logger logger;
 
@@ -290,6 +291,10 @@ namespace RequestServer.AwsCommunication
         /// </summary>
         public RequestResult InitializeFromFile(string filePath, string identifiedNo, DisconnectCallback disconnectCB, ReconnectCallback reconnectCB, ResubscribeCallback resubscribeCB, SubscribeCallback subscribeCB)
         {
+            if (logger == null)
+            {
+                logger = NLog.LogManager.GetCurrentClassLogger();
+            }
             RequestResult ret = RequestResult.SUCCESS;
 
             reConnectCBPointer = reconnectCB;
