@@ -2,10 +2,10 @@
  * Checks arguments and inspects types and data cells for the rest of the code. Each Check method
  * runs a boolean test from the same class, such as IsNull, HasItems, Implements, Inherits or
  * IsPositive. On failure it throws ArgumentException or ArgumentNullException, building formatted
- * messages through ExceptionBuilder.CreateAndFormat. The type tests compare types by FullName or
- * name and walk BaseType chains instead of comparing identity. GetRowValue reads a DataRow or
- * DataRowView cell as a typed value, giving default(T) for DBNull and parsing string cells for a
- * few target types. The class holds no state, so its methods can be called in any order.
+ * messages through ExceptionBuilder.CreateAndFormat. The type tests compare types by FullName, an
+ * open generic interface by its definition, and walk BaseType chains. GetRowValue reads a DataRow or
+ * DataRowView cell as a typed value, giving default(T) for DBNull and converting string cells to
+ * the target type. The class holds no state, so its methods can be called in any order.
  */
 namespace RequestServer.AwsCommunication {
   using System;
@@ -94,8 +94,8 @@ namespace RequestServer.AwsCommunication {
       Type interfaceType) {
       CheckIfNull(interfaceType, "interfaceType");
       CheckIfNull(type, "type");
-      // Implements matches a non-generic interface by simple name. Any interface on type with the
-      // same name passes, whatever its namespace.
+      // Implements matches a non-generic interface by FullName, so an interface with the same
+      // name in another namespace does not pass.
       if (!Implements(type, interfaceType)) {
         throw ExceptionBuilder.CreateAndFormat<ArgumentException>("'{0}' should implements '{1}'", type.Name,
           interfaceType.Name);
@@ -368,7 +368,10 @@ namespace RequestServer.AwsCommunication {
       }
 
       // Moves one level up to the base class. A type whose chain has no object ancestor, such as
-      // an interface, reaches a null BaseType, and CheckIfNull then throws ArgumentNullException.
+      // an interface, has a null BaseType and ends the search with null.
+      if (type.BaseType == null) {
+        return null;
+      }
       return FindGenericTypeArgument(type.BaseType, expectedType);
     }
 
@@ -461,10 +464,10 @@ namespace RequestServer.AwsCommunication {
       // Ej: si el campo esta vacio no puede convertirlo a su tipo y aborta la ejecucion.
       if (Inherits(row[columnName], typeof(string)) &&
         typeof(T) != typeof(string)) {
-        // Only bool, int and double are parsed from string cells, using the current culture, so a
-        // value such as "1.5" read as double depends on the decimal separator. Any other T,
-        // including int?, leaves obj null. The cast then gives null for reference or nullable
-        // types and throws NullReferenceException for other value types such as long.
+        // bool, int and double are parsed from string cells using the current culture, so a value
+        // such as "1.5" read as double depends on the decimal separator. Any other T, such as long,
+        // decimal or int?, is converted to T, or to the type under a nullable T, with the
+        // invariant culture.
         Object obj = null;
         if (typeof(T) == typeof(bool)) {
           obj = bool.Parse((string)row[columnName]);
@@ -476,6 +479,10 @@ namespace RequestServer.AwsCommunication {
 
         if (typeof(T) == typeof(double)) {
           obj = double.Parse((string)row[columnName]);
+        }
+
+        if (obj == null) {
+          obj = Convert.ChangeType(row[columnName], Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
         }
 
         rowValue = (T)obj;
@@ -514,8 +521,8 @@ namespace RequestServer.AwsCommunication {
       // Ej: si el campo esta vacio no puede convertirlo a su tipo y aborta la ejecucion.
       if (Inherits(row[columnName], typeof(string)) &&
         typeof(T) != typeof(string)) {
-        // Parsing and casting follow the DataRow overload exactly: strings are parsed only for
-        // bool, int and double, and everything else goes through a direct cast.
+        // Parsing and converting follow the DataRow overload exactly: strings are parsed for bool,
+        // int and double and converted for any other T.
         Object obj = null;
         if (typeof(T) == typeof(bool)) {
           obj = bool.Parse((string)row[columnName]);
@@ -527,6 +534,10 @@ namespace RequestServer.AwsCommunication {
 
         if (typeof(T) == typeof(double)) {
           obj = double.Parse((string)row[columnName]);
+        }
+
+        if (obj == null) {
+          obj = Convert.ChangeType(row[columnName], Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
         }
 
         rowValue = (T)obj;
@@ -576,20 +587,20 @@ namespace RequestServer.AwsCommunication {
         return false;
       }
 
-      // A generic interfaceType is compared by exact FullName with every interface of type. A
-      // closed form such as IEnumerable<int> matches List<int>, but the open IEnumerable<> does
-      // not, because a closed interface's FullName includes its arguments.
+      // A generic interfaceType is compared by exact FullName with every interface of type, and an
+      // open definition with each generic interface's definition. So both the closed
+      // IEnumerable<int> and the open IEnumerable<> match List<int>.
       if (interfaceType.IsGenericType) {
         var interfaces = type.GetInterfaces();
-        if (interfaces.Any(face => face.FullName == interfaceType.FullName)) {
+        if (interfaces.Any(face => face.FullName == interfaceType.FullName || (interfaceType.IsGenericTypeDefinition && face.IsGenericType && face.GetGenericTypeDefinition() == interfaceType))) {
           return true;
         } else {
           return false;
         }
       } else {
-        // Non-generic interfaces are looked up by simple name, ignoring case, so an interface with
-        // the same name in another namespace also matches.
-        if (type.GetInterface(interfaceType.Name, true) != null) {
+        // Non-generic interfaces are compared by FullName too, so an interface with the same name
+        // in another namespace does not match.
+        if (type.GetInterfaces().Any(face => face.FullName == interfaceType.FullName)) {
           return true;
         }
 
@@ -677,9 +688,10 @@ namespace RequestServer.AwsCommunication {
         return false;
       }
       try {
-        // The result is the parsed value itself: "true" in any letter case gives true, while
-        // "false" and text that is not a boolean both give false.
-        return Boolean.Parse(value);
+        // "true" and "false" in any letter case parse and give true; Boolean.Parse throws on
+        // text that is not a boolean, which gives false.
+        Boolean.Parse(value);
+        return true;
       } catch (Exception) {
         return false;
       }
