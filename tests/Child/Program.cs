@@ -11,7 +11,14 @@ using Mono.Unix.Native;
 
 static class Program
 {
-    static void Log(string line) => File.AppendAllText("child.log", line + Environment.NewLine);
+    // The main thread and the Ctrl+C watcher may log at once; Mono refuses a second open of the file meanwhile.
+    static void Log(string line)
+    {
+        lock (typeof(Program))
+        {
+            File.AppendAllText("child.log", line + Environment.NewLine);
+        }
+    }
 
     static void Main(string[] args)
     {
