@@ -8,7 +8,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using Mono.Unix;
+using Mono.Unix.Native;
 using Newtonsoft.Json.Linq;
 
 static class Program
@@ -16,7 +19,12 @@ static class Program
     static int Main(string[] args)
     {
         var dataDir = Path.Combine(Environment.ExpandEnvironmentVariables("%ALLUSERSPROFILE%"), "MIVOLIX", "Mivolix DC Agent for ECSP");
-        File.AppendAllText(Path.Combine(dataDir, "data", "executor.log"), string.Join(" ", args) + Environment.NewLine);
+        // O_APPEND: executors started together (one per device) each add their line; Mono's append mode seeks first.
+        var line = Encoding.UTF8.GetBytes(string.Join(" ", args) + Environment.NewLine);
+        using (var log = new UnixFileInfo(Path.Combine(dataDir, "data", "executor.log")).Open(OpenFlags.O_WRONLY | OpenFlags.O_APPEND | OpenFlags.O_CREAT, FilePermissions.DEFFILEMODE))
+        {
+            log.Write(line, 0, line.Length);
+        }
 
         var setting = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "setting.json")));
         var serial = args.Length > 1 ? args[1] : string.Empty;
