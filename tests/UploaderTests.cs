@@ -130,6 +130,32 @@ namespace PCAgent.Tests
         }
 
         [Fact]
+        public void ManifestsDroppedTogetherAreEachUploadedWhole()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var jobs = new[] { id + "x", id + "y", id + "z" };
+            foreach (var f in jobs.SelectMany(j => new[] { j + "1", j + "2", j + "3" }))
+            {
+                File.WriteAllText(Path.Combine(storage, f), f);
+            }
+
+            foreach (var j in jobs)
+            {
+                DropManifest(j, new[] { j + "1", j + "2", j + "3" });
+            }
+
+            foreach (var j in jobs)
+            {
+                TestEnvironment.WaitFor(() => File.Exists(TestEnvironment.Uploaded(j + "1.zip")), 20, "the upload of " + j);
+                using (var zip = ZipFile.OpenRead(TestEnvironment.Uploaded(j + "1.zip")))
+                {
+                    Assert.Equal(new[] { j + "1", j + "2", j + "3" }, zip.Entries.Select(e => e.FullName));
+                }
+            }
+            Assert.Empty(Directory.GetFiles(storage, id + "*"));
+        }
+
+        [Fact]
         public void ArchiveThatTheServerFailsToTakeIsKept()
         {
             var id = Guid.NewGuid().ToString("N");
