@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
-using NLog;
 using RequestServer;
 using RequestServer.AwsCommunication;
 using Xunit;
@@ -36,7 +35,6 @@ namespace PCAgent.Tests
         public RequestServerFixture()
         {
             Environment.SetEnvironmentVariable("EXECUTOR_DUMP_MS", "3000");
-            LogManager.Configuration.Variables.Remove("logPath");
             TestEnvironment.StartDispatcher(() =>
             {
                 Server = new RequestServer.RequestServer();

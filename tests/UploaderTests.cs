@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using NLog;
 using UploadLib;
 using UploadLib.AwsCommunication;
 using Xunit;
@@ -48,7 +47,6 @@ namespace PCAgent.Tests
         public UploaderFixture()
         {
             Assert.NotNull(TestEnvironment.DataDir);
-            LogManager.Configuration.Variables.Remove("logPath");
             Uploader = new Uploader.Uploader();
             Console.SetIn(stdin);
             thread = new Thread(() => Uploader.ProcStart());

@@ -1,9 +1,9 @@
 /*
  * Runs one child program as a Windows service and keeps it alive. Run starts the program named at
  * construction with redirected standard input and hooks Exited, whose handler waits and, unless the
- * service stopped meanwhile, calls Run again, replacing _process. OnStop, also reached from OnShutdown and from a Suspend power event,
- * writes to the child's input, sends it Ctrl+C, and kills it if it is still running after the
- * timeout.
+ * service stopped meanwhile, calls Run again, replacing _process. OnStop, also reached from
+ * OnShutdown and from a Suspend power event, writes to the child's input, sends it Ctrl+C, and
+ * kills it if it is still running after the timeout.
  */
 using System;
 using System.ComponentModel;
