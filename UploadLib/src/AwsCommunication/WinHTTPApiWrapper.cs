@@ -25,8 +25,7 @@ namespace UploadLib.AwsCommunication
                 var proxyInfo = default(WinHTTPApiHeader.WINHTTP_PROXY_INFO);
                 if (WinHTTPApiHeader.WinHttpGetDefaultProxyConfiguration(ref proxyInfo))
                 {
-                    string usingProxy = proxyInfo.lpszProxy;
-                    return new WebProxy("http://" + usingProxy);
+                    return new WebProxy(HTTP + proxyInfo.lpszProxy);
                 }
                 else
                 {
@@ -64,11 +63,11 @@ namespace UploadLib.AwsCommunication
                         {
                             // The finally block closes the handle whenever it is non-zero,
                             // including when resolution throws.
-                            sessionHandle = WinHTTPApiHeader.WinHttpOpen("User", 0, IntPtr.Zero, IntPtr.Zero, 0);
+                            sessionHandle = WinHTTPApiHeader.WinHttpOpen("User", WinHTTPApiHeader.WINHTTP_ACCESS_TYPE_DEFAULT_PROXY, IntPtr.Zero, IntPtr.Zero, 0);
 
                             var autoProxyOptions = default(WinHTTPApiHeader.WINHTTP_AUTOPROXY_OPTIONS);
-                            autoProxyOptions.dwFlags = 2;            // WINHTTP_AUTOPROXY_CONFIG_URL
-                            autoProxyOptions.dwAutoDetectFlags = 3;  // WINHTTP_AUTO_DETECT_TYPE_DNS_A | WINHTTP_AUTO_DETECT_TYPE_DHCP
+                            autoProxyOptions.dwFlags = WinHTTPApiHeader.WINHTTP_AUTOPROXY_CONFIG_URL;
+                            autoProxyOptions.dwAutoDetectFlags = WinHTTPApiHeader.WINHTTP_AUTO_DETECT_TYPE_DNS_A | WinHTTPApiHeader.WINHTTP_AUTO_DETECT_TYPE_DHCP;
                             autoProxyOptions.lpszAutoConfigUrl = autoConfigUrl;
 
                             var proxyInfo = default(WinHTTPApiHeader.WINHTTP_PROXY_INFO);
