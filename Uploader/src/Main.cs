@@ -220,7 +220,7 @@ namespace Uploader
                     {
                         // Each device has its own database file named by its ip, so an ip value X
                         // maps to database_X.db under the database folder.
-                        string file = (string)Path.Combine(_dbFilePath, String.Format("database_{0}.db", d.ip));
+                        string file = Path.Combine(_dbFilePath, String.Format("database_{0}.db", d.ip));
                         _logger.Trace(file);
                         bool ret = Read_HistoryUpload(file);
 
