@@ -159,7 +159,7 @@ namespace PCAgentUI
         {
             // Error is the starting value, so a number cast to MessageBoxImage that matches no
             // case below shows the error icon.
-            System.Drawing.Icon message = System.Drawing.SystemIcons.Error;
+            System.Drawing.Icon systemIcon = System.Drawing.SystemIcons.Error;
             // アイコンを作成
             switch (icon)
             {
@@ -167,16 +167,16 @@ namespace PCAgentUI
                 // equal Error, and Warning equals Exclamation. These five cases therefore cover
                 // every named member.
                 case MessageBoxImage.Asterisk:
-                    message = System.Drawing.SystemIcons.Information;
+                    systemIcon = System.Drawing.SystemIcons.Information;
                     break;
                 case MessageBoxImage.Error:
-                    message = System.Drawing.SystemIcons.Error;
+                    systemIcon = System.Drawing.SystemIcons.Error;
                     break;
                 case MessageBoxImage.Exclamation:
-                    message = System.Drawing.SystemIcons.Warning;
+                    systemIcon = System.Drawing.SystemIcons.Warning;
                     break;
                 case MessageBoxImage.Question:
-                    message = System.Drawing.SystemIcons.Question;
+                    systemIcon = System.Drawing.SystemIcons.Question;
                     break;
                 case MessageBoxImage.None:
                     // Returning here skips the bitmap conversion below, so the image Source is
@@ -186,7 +186,7 @@ namespace PCAgentUI
             }
             // Converts the GDI icon handle into a WPF BitmapSource. Int32Rect.Empty takes the
             // whole icon rather than a cropped area.
-            BitmapSource bmp = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(message.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            BitmapSource bmp = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             this.messageIcon.Source = bmp;
         }
 

@@ -702,7 +702,7 @@ namespace PCAgentUI.View
                         // The printer is opened by PrinterName, which for discovered rows is the
                         // IP address, and the value returned is used as the handle for the request
                         // and the close.
-                        var iErr = PrinterSDK.OpenPrinter(registeredPrinter.PrinterName);
+                        var printerHandle = PrinterSDK.OpenPrinter(registeredPrinter.PrinterName);
                         var date = DateTime.Now;
                         dynamic tm = new Newtonsoft.Json.Linq.JObject();
                         tm.requestID = (int)TimeSettingItem.SetTime;
@@ -715,9 +715,9 @@ namespace PCAgentUI.View
                         tm.hour = int.Parse(date.ToString("HH", DateTimeFormatInfo.InvariantInfo));
                         tm.minute = int.Parse(date.ToString("mm", DateTimeFormatInfo.InvariantInfo));
                         tm.second = int.Parse(date.ToString("ss", DateTimeFormatInfo.InvariantInfo));
-                        PrinterSDK.ExecRequest(iErr, tm.ToString());
+                        PrinterSDK.ExecRequest(printerHandle, tm.ToString());
 
-                        PrinterSDK.EP_ClosePrinter(iErr);
+                        PrinterSDK.EP_ClosePrinter(printerHandle);
                     }
                     catch (Exception ex)
                     {

@@ -105,19 +105,19 @@ namespace PCAgentUI.Printer.SDK
         {
 
             // 機種名（製品名)
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SERIES_SIZE)]
             public byte[] series;
 
             // 製造番号
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SERIAL_SIZE)]
             public byte[] serial;
 
             // IPアドレス
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = DEVICE_IP_SIZE)]
             public byte[] ip;
 
             // メーカー
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = MANUFACTURER_SIZE)]
             public byte[] manufacturer;
         }
 
@@ -126,19 +126,19 @@ namespace PCAgentUI.Printer.SDK
         public struct DEVICE_INFO_1
         {
             // プリンタ名
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1040)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = PRINTER_NAME_SIZE)]
             public byte[] name;
 
             // 機種名（製品名)
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SERIES_SIZE)]
             public byte[] series;
 
             // 製造番号
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SERIAL_SIZE)]
             public byte[] serial;
 
             // IPアドレス
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = DEVICE_IP_SIZE)]
             public byte[] ip;
 
             // 正常に受信できたか
