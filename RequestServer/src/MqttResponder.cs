@@ -198,10 +198,10 @@ namespace RequestServer
 
             if (driver != string.Empty)
             {
-                var nvramPath = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
+                var dtStr = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
                 // Example: serial ABC, driver D1 and a 14-digit UTC timestamp T give
                 // ABC_T_D1_ERMS_NVRAM.bin.
-                var nvramName = _request.SerialNo + "_" + nvramPath + "_" + driver + "_ERMS_NVRAM.bin";
+                var nvramName = _request.SerialNo + "_" + dtStr + "_" + driver + "_ERMS_NVRAM.bin";
 
                 // Arguments are the type, the serial and the dump file name in quotes. PutNVRAM
                 // later reads that exact name from StorageDir under a folder named after the

@@ -25,8 +25,7 @@ namespace RequestServer
             // ExpandEnvironmentVariables replaces %ALLUSERSPROFILE%, and GetFullPath turns the
             // forward slashes into backslashes and yields an absolute path without a trailing
             // separator. That is why each suffix below starts with a backslash.
-            string path = Path.GetFullPath(Environment.ExpandEnvironmentVariables("%ALLUSERSPROFILE%/MIVOLIX/Mivolix DC Agent for ECSP")); 
-            return path;
+            return Path.GetFullPath(Environment.ExpandEnvironmentVariables("%ALLUSERSPROFILE%/MIVOLIX/Mivolix DC Agent for ECSP"));
         }
 
         /// <summary>

@@ -337,8 +337,8 @@ namespace RequestServer.AwsCommunication
 
             if (m_ChainElementCollection != null && 0 < m_ChainElementCollection.Count)
             {
-                int count = m_ChainElementCollection.Count - 1;
-                cert = m_ChainElementCollection[count];
+                int lastIndex = m_ChainElementCollection.Count - 1;
+                cert = m_ChainElementCollection[lastIndex];
             }
 
             return cert;

@@ -44,11 +44,10 @@ namespace RequestServer.AwsCommunication {
     public static T CreateAndFormat<T>(string message,
       params string[] parameters) where T : Exception {
       Argument.CheckIfNullOrEmpty(message, "message");
-      string format = message;
       // The parameters fill the placeholders in order: "'{0}' should be positive" with "count"
       // gives "'count' should be positive". A placeholder index beyond the parameters, or an
       // unpaired brace, makes string.Format throw FormatException.
-      string outputMessage = string.Format(format, parameters);
+      string outputMessage = string.Format(message, parameters);
       return TypeFinder.CreateInstance<T>(outputMessage);
     }
   }

@@ -150,7 +150,7 @@ namespace RequestServer.AwsCommunication
                     // Logs the settings with the proxy_password value replaced by "***". The
                     // pattern takes everything after "proxy_password": up to the next comma or
                     // line break.
-                    logger.Debug(Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_password"), "\"***\""));
+                    logger.Debug(Regex.Replace(m_CommInfo, string.Format(Constants.StrPattern.REPLACE_STRING, Constants.CommInfo.PROXY_PW), "\"***\""));
 
                     RequestResult rc = m_Comm.Initialize(m_CommInfo, m_CertInfo, m_IdentifiedNo, m_DisconnectCallback, 
                         m_ReconnectCallback, m_ResubscribeCallback, m_SubscribeCallback);
@@ -477,16 +477,16 @@ namespace RequestServer.AwsCommunication
             string certPart = string.Empty;
 
             // Root cert
-            X509Store key = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             try
             {
                 // Opens the current user's Root store read-write; the finally block closes it even
                 // on failure.
-                key.Open(OpenFlags.ReadWrite);
+                store.Open(OpenFlags.ReadWrite);
 
                 // validOnly is true, so only certificates that pass chain validation count as
                 // found.
-                X509Certificate2Collection root_cert_bundle = key.Certificates.Find(X509FindType.FindBySubjectName, m_Comm.ROOT, true);
+                X509Certificate2Collection root_cert_bundle = store.Certificates.Find(X509FindType.FindBySubjectName, m_Comm.ROOT, true);
                 X509Certificate cert = null;
                 // Not found, download it!
                 if (root_cert_bundle.Count == 0)
@@ -496,7 +496,7 @@ namespace RequestServer.AwsCommunication
                     // before falling back to the downloader's chain element.
                     if (certDownloader.GetRootCert(m_Comm.ROOT_URL))
                     {
-                        root_cert_bundle = key.Certificates.Find(X509FindType.FindBySubjectName, m_Comm.ROOT, true);
+                        root_cert_bundle = store.Certificates.Find(X509FindType.FindBySubjectName, m_Comm.ROOT, true);
                         if (root_cert_bundle.Count == 0)
                         {
                             // Only download cert not installed, use it now.
@@ -557,7 +557,7 @@ namespace RequestServer.AwsCommunication
             }
             finally
             {
-                key.Close();
+                store.Close();
             }
 
             // Certificate
@@ -646,53 +646,23 @@ namespace RequestServer.AwsCommunication
             try
             {
                 // Communication
-                m_CommInfo = @"{
-  ""endpoint"": """",
-  ""mqtt_port"": 443,
-  ""proxy"": """",
-  ""proxy_port"": 0,
-  ""proxy_user_name"": """",
-  ""proxy_password"": """",
-  ""https_port"": 443,
-  ""greengrass_discovery_port"": 8443,
-  ""root_ca_relative_path"": """",
-  ""device_certificate_relative_path"": """",
-  ""device_private_key_relative_path"": """",
-  ""tls_handshake_timeout_msecs"": 60000,
-  ""tls_read_timeout_msecs"": 2000,
-  ""tls_write_timeout_msecs"": 2000,
-  ""aws_region"": """",
-  ""aws_access_key_id"": """",
-  ""aws_secret_access_key"": """",
-  ""aws_session_token"": """",
-  ""client_id"": """",
-  ""thing_name"": """",
-  ""is_clean_session"": true,
-  ""mqtt_command_timeout_msecs"": 20000,
-  ""keepalive_interval_secs"": 290,
-  ""minimum_reconnect_interval_secs"": 1,
-  ""maximum_reconnect_interval_secs"": 128,
-  ""maximum_acks_to_wait_for"": 32,
-  ""action_processing_rate_hz"": 5,
-  ""maximum_outgoing_action_queue_length"": 32,
-  ""discover_action_timeout_msecs"": 300000
-}";
+                m_CommInfo = Constants.CommInfo.DEFAULT_AWS;
                 // Each replacement targets the text after "key": up to the next comma or line
                 // break. For example, the endpoint line becomes "endpoint":"" followed by the
                 // value of m_EndPoint inside the quotes.
-                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "endpoint"), "\"" + m_EndPoint + "\"");
+                m_CommInfo = Regex.Replace(m_CommInfo, string.Format(Constants.StrPattern.REPLACE_STRING, Constants.CommInfo.ENDPOINT), "\"" + m_EndPoint + "\"");
                 // The lookbehind needs "proxy": exactly, so this line does not touch proxy_port,
                 // proxy_user_name or proxy_password.
-                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy"), "\"" + m_ProxyName + "\"");
+                m_CommInfo = Regex.Replace(m_CommInfo, string.Format(Constants.StrPattern.REPLACE_STRING, Constants.CommInfo.PROXY_NAME), "\"" + m_ProxyName + "\"");
                 // Port -1 means no proxy port is set, so the template's 0 stays.
                 if (!(m_ProxyPort.ToString().Equals("-1")))
                 {
-                    m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_port"), m_ProxyPort.ToString());
+                    m_CommInfo = Regex.Replace(m_CommInfo, string.Format(Constants.StrPattern.REPLACE_STRING, Constants.CommInfo.PROXY_PORT), m_ProxyPort.ToString());
                 }
                 // The credentials are written as JSON strings, escaped, and through an evaluator,
                 // so a quote, backslash or dollar sign in them reaches the backend unchanged.
-                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_user_name"), m => Newtonsoft.Json.JsonConvert.ToString(m_ProxyID));
-                m_CommInfo = Regex.Replace(m_CommInfo, string.Format("(?<=\"{0}\":).+?(?=,|\\n)", "proxy_password"), m => Newtonsoft.Json.JsonConvert.ToString(m_ProxyPW));
+                m_CommInfo = Regex.Replace(m_CommInfo, string.Format(Constants.StrPattern.REPLACE_STRING, Constants.CommInfo.PROXY_ID), m => Newtonsoft.Json.JsonConvert.ToString(m_ProxyID));
+                m_CommInfo = Regex.Replace(m_CommInfo, string.Format(Constants.StrPattern.REPLACE_STRING, Constants.CommInfo.PROXY_PW), m => Newtonsoft.Json.JsonConvert.ToString(m_ProxyPW));
 
                 result = true;
             }
